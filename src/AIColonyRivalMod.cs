@@ -1,0 +1,86 @@
+/*
+ * Registers the mod's settings screen and applies every Harmony patch in the assembly when the
+ * game constructs the mod. The settings object is loaded once into a static field. The window
+ * reads and writes the tuning values as static members of RivalModSettings, so edits take effect
+ * immediately for any code reading them. The window is redrawn every frame, and each slider writes
+ * its value back straight away.
+ */
+using HarmonyLib;
+using System.Reflection;
+using UnityEngine;
+using Verse;
+
+namespace AIColonyRival
+{
+    public class AIColonyRivalMod : Mod
+    {
+        public static RivalModSettings Settings;
+
+        public AIColonyRivalMod(ModContentPack content) : base(content)
+        {
+            // GetSettings loads any saved values before the patches run, so patched code that
+            // reads the settings sees the saved state.
+            Settings = GetSettings<RivalModSettings>();
+
+            var h = new Harmony("Galvifen.AIColonyRival");
+            // PatchAll scans this assembly for [HarmonyPatch] classes, such as the raid-aid and
+            // faction-defeat patches, and applies them under one Harmony ID.
+            h.PatchAll(Assembly.GetExecutingAssembly());
+        }
+
+        public override string SettingsCategory() => "AI Colony Rival";
+
+        public override void DoSettingsWindowContents(Rect inRect)
+        {
+            Listing_Standard s = new Listing_Standard();
+            s.Begin(inRect);
+
+            s.Label("<color=#DD4422>━━━  General  ━━━</color>");
+            s.Label($"Difficulty Multiplier: {RivalModSettings.difficultyMultiplier:F1}");
+            RivalModSettings.difficultyMultiplier = s.Slider(RivalModSettings.difficultyMultiplier, 0.25f, 3.00f);
+            s.Gap(4);
+
+            s.Label($"Event Frequency: {RivalModSettings.eventFrequency:F1}");
+            RivalModSettings.eventFrequency = s.Slider(RivalModSettings.eventFrequency, 0.25f, 3.00f);
+            s.Gap(4);
+
+            s.Label($"Spawn Min Distance (tiles): {RivalModSettings.spawnMinDistance}");
+            // Casting the float slider result to int truncates it, so the stored distance is
+            // always a whole number of tiles between 2 and 10.
+            RivalModSettings.spawnMinDistance = (int)s.Slider(RivalModSettings.spawnMinDistance, 2, 10);
+            s.Gap(4);
+
+            s.Label($"Spawn Max Distance (tiles): {RivalModSettings.spawnMaxDistance}");
+            RivalModSettings.spawnMaxDistance = (int)s.Slider(RivalModSettings.spawnMaxDistance, 5, 30);
+            s.Gap(4);
+
+            // Keeps max strictly above min after both sliders move. For example, min 10 and max 5
+            // becomes max 11. Since min tops out at 10, the corrected max never goes past 11.
+            if (RivalModSettings.spawnMaxDistance <= RivalModSettings.spawnMinDistance)
+                RivalModSettings.spawnMaxDistance = RivalModSettings.spawnMinDistance + 1;
+
+            s.Gap(8);
+            s.Label("<color=#DD4422>━━━  Events  ━━━</color>");
+            s.CheckboxLabeled("Enable rival trade caravans", ref RivalModSettings.enableTradeCaravans);
+            s.Gap(4);
+            s.CheckboxLabeled("Enable rival raids", ref RivalModSettings.enableRivalRaids);
+            s.Gap(4);
+            s.CheckboxLabeled("Enable diplomacy events", ref RivalModSettings.enableDiplomacy);
+            s.Gap(4);
+            s.CheckboxLabeled("Enable milestone notifications", ref RivalModSettings.enableMilestoneLetters);
+            s.Gap(12);
+
+            s.Label("<color=#DD4422>━━━  Simulation  ━━━</color>");
+            s.Label($"Simulation Speed Multiplier: {RivalModSettings.simulationSpeed:F1}");
+            RivalModSettings.simulationSpeed = s.Slider(RivalModSettings.simulationSpeed, 0.5f, 3.00f);
+            s.Gap(4);
+
+            // Resets the stored values; the sliders show the defaults on the next frame because
+            // they read the static fields every redraw.
+            if (s.ButtonText("Reset to Defaults"))
+                RivalModSettings.ResetToDefaults();
+
+            s.End();
+        }
+    }
+}
