@@ -5,6 +5,7 @@
  * asks the manager for a nearby tile, then registers the new outpost with both the world and the
  * manager. The cooldown stamp is written only after an outpost is placed.
  */
+using System.Linq;
 using RimWorld;
 using RimWorld.Planet;
 using Verse;

@@ -104,7 +104,7 @@ namespace AIColonyRival
             }
 
             // Tech tier advantage.
-            if (rival.Data.techTier > TechTier.Primitive)
+            if (rival.Data.techTier > RivalTechTier.Neolithic)
                 winChance += 0.15f;
 
             // If player has a caravan near, suppress rival claim.
