@@ -68,6 +68,9 @@ namespace AIColonyRival
 
         public override string Label => ColonyName;
 
+        // The world map draws this icon for the colony.
+        public override Texture2D ExpandingIcon => RivalColonyTextures.RivalColonyIcon;
+
         public override string GetInspectString()
         {
             var sb = new StringBuilder();

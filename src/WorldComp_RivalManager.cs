@@ -34,8 +34,9 @@ namespace AIColonyRival
         private int nextTerritoryCheckTick;
 
         /// <summary>
-        /// Owned lists, saved deeply. Each outpost points at its parent RivalColony, which is how
-        /// per-rival outpost counts are taken below.
+        /// The same objects are the world's own world objects, which the world saves, so these
+        /// lists are saved as references. Each outpost points at its parent RivalColony, which is
+        /// how per-rival outpost counts are taken below.
         /// </summary>
         private List<RivalColony> rivalColonies = new List<RivalColony>();
         private List<RivalOutpost> outposts = new List<RivalOutpost>();
@@ -436,8 +437,8 @@ namespace AIColonyRival
             Scribe_Values.Look(ref initialized, "initialized", false);
             Scribe_Values.Look(ref nextSpawnCheckTick, "nextSpawnCheckTick", 0);
             Scribe_Values.Look(ref nextTerritoryCheckTick, "nextTerritoryCheckTick", 0);
-            Scribe_Collections.Look(ref rivalColonies, "rivalColonies", LookMode.Deep);
-            Scribe_Collections.Look(ref outposts, "outposts", LookMode.Deep);
+            Scribe_Collections.Look(ref rivalColonies, "rivalColonies", LookMode.Reference);
+            Scribe_Collections.Look(ref outposts, "outposts", LookMode.Reference);
             Scribe_Collections.Look(ref contestedSiteTiles, "contestedSiteTiles", LookMode.Value);
 
             // Replaces a list left null by loading with an empty one, so the tick code can iterate
