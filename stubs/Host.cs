@@ -38,7 +38,7 @@ namespace Verse
 
         protected Mod(ModContentPack content) { Content = content; }
 
-        internal string SettingsPath(Type t) => Path.Combine(GenFilePaths.ConfigFolderPath, $"Mod_{Content.PackageId}_{t.Name}.xml");
+        public string SettingsPath(Type t = null) => Path.Combine(GenFilePaths.ConfigFolderPath, $"Mod_{Content.PackageId}_{(t ?? modSettings.GetType()).Name}.xml");
 
         /// <summary>
         /// Makes the settings object once and reads its saved file, if there is one.

@@ -131,11 +131,12 @@ namespace Verse
             if (el == null || el.Attribute("IsNull") != null) return default;
             Type type = GenTypes.GetTypeByName(el.Attribute("Class")?.Value) ?? typeof(T);
             var obj = (IExposable)Activator.CreateInstance(type, ctorArgs.Length > 0 ? ctorArgs : null);
-            Loaded(obj, el);
             XElement parent = curNode;
             curNode = el;
             obj.ExposeData();
             curNode = parent;
+            // Registered once its own data, and so its load id, has been read.
+            Loaded(obj, el);
             return (T)obj;
         }
     }
