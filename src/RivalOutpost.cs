@@ -6,6 +6,7 @@
  */
 using System.Linq;
 using System;
+using System.Collections.Generic;
 using RimWorld;
 using RimWorld.Planet;
 using Verse;
@@ -48,6 +49,33 @@ namespace AIColonyRival
                 sb.AppendLine("This outpost has been destroyed.");
             }
             return sb.ToString().TrimEnd();
+        }
+
+        public override IEnumerable<Gizmo> GetCaravanGizmos(Caravan caravan)
+        {
+            foreach (Gizmo gizmo in base.GetCaravanGizmos(caravan))
+            {
+                yield return gizmo;
+            }
+
+            if (destroyed) yield break;
+
+            // Entering the outpost's map is what lets Tick see the colonists and its defeat start.
+            yield return new Command_Action
+            {
+                defaultLabel = "Attack rival outpost",
+                icon = TexCommand.Attack,
+                action = delegate
+                {
+                    Map map = GetOrGenerateMapUtility.GetOrGenerateMap(Tile, def);
+                    if (map == null)
+                    {
+                        Messages.Message("Could not generate the rival outpost map.", MessageTypeDefOf.RejectInput, historical: false);
+                        return;
+                    }
+                    CaravanEnterMapUtility.Enter(caravan, map, CaravanEnterMode.Edge);
+                }
+            };
         }
 
         public override bool ShouldRemoveMapNow(out bool alsoRemoveWorldObject)

@@ -235,6 +235,9 @@ namespace RimWorld
         public static readonly ThingDef Wall = Def.Make<ThingDef>("Wall", d => { d.category = ThingCategory.Building; d.MadeFromStuff = true; });
         public static readonly ThingDef Turret_MiniTurret = Def.Make<ThingDef>("Turret_MiniTurret", d => { d.category = ThingCategory.Building; d.techLevel = TechLevel.Industrial; });
         public static readonly ThingDef Plant_Grass = Def.Make<ThingDef>("Plant_Grass", d => d.category = ThingCategory.Plant);
+        public static readonly ThingDef Gun_AssaultRifle = Def.Make<ThingDef>("Gun_AssaultRifle", d => { d.thingClass = typeof(ThingWithComps); d.techLevel = TechLevel.Industrial; });
+        public static readonly ThingDef Gun_ChargeRifle = Def.Make<ThingDef>("Gun_ChargeRifle", d => { d.thingClass = typeof(ThingWithComps); d.techLevel = TechLevel.Spacer; });
+        public static readonly ThingDef Apparel_ShieldBelt = Def.Make<ThingDef>("Apparel_ShieldBelt", d => { d.thingClass = typeof(Apparel); d.techLevel = TechLevel.Spacer; });
     }
 
     public static class SkillDefOf
@@ -256,6 +259,8 @@ namespace RimWorld
     public static class RaidStrategyDefOf
     {
         public static readonly RaidStrategyDef ImmediateAttack = Def.Make<RaidStrategyDef>("ImmediateAttack");
+        public static readonly RaidStrategyDef StageThenAttack = Def.Make<RaidStrategyDef>("StageThenAttack");
+        public static readonly RaidStrategyDef SiegeMechanized = Def.Make<RaidStrategyDef>("SiegeMechanized");
     }
 
     public static class PawnGroupKindDefOf
@@ -267,6 +272,8 @@ namespace RimWorld
     {
         public static readonly IncidentDef RaidEnemy = Def.Make<IncidentDef>("RaidEnemy", d => d.workerClass = typeof(IncidentWorker_RaidEnemy));
         public static readonly IncidentDef TraderCaravanArrival = Def.Make<IncidentDef>("TraderCaravanArrival", d => d.workerClass = typeof(IncidentWorker_TraderCaravanArrival));
+        public static readonly IncidentDef RaidFriendly = Def.Make<IncidentDef>("RaidFriendly", d => d.workerClass = typeof(IncidentWorker_RaidFriendly));
+        public static readonly IncidentDef MechCluster = Def.Make<IncidentDef>("MechCluster", d => d.workerClass = typeof(IncidentWorker_MechCluster));
     }
 
     public static class FactionDefOf

@@ -1,7 +1,8 @@
 /*
- * Stand-in for the host game: incidents (an enemy raid that spawns the raiding faction's pawns at
- * the target map's edge, a trader caravan that arrives with a letter), pawn groups worth a number
- * of points, lords that own pawns, and BaseGen resolving the pushed symbols plainly.
+ * Stand-in for the host game: incidents (an enemy or friendly raid that spawns the faction's pawns
+ * at the target map's edge, a mech cluster that does the same for the game's permanent enemy, a
+ * trader caravan that arrives with a letter), pawn groups worth a number of points, lords that own
+ * pawns, and BaseGen resolving the pushed symbols plainly.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -55,6 +56,30 @@ namespace RimWorld
         {
             if (parms.faction == null || !(parms.target is Map)) return false;
             ArriveAtEdge(parms, parms.points);
+            return true;
+        }
+    }
+
+    public class IncidentWorker_RaidFriendly : IncidentWorker
+    {
+        protected override bool TryExecuteWorker(IncidentParms parms)
+        {
+            if (parms.faction == null || !(parms.target is Map)) return false;
+            ArriveAtEdge(parms, parms.points);
+            return true;
+        }
+    }
+
+    public class IncidentWorker_MechCluster : IncidentWorker
+    {
+        /// <summary>
+        /// The parms carry no faction, so the pawns come from the game's permanent enemy.
+        /// </summary>
+        protected override bool TryExecuteWorker(IncidentParms parms)
+        {
+            Faction enemy = Find.FactionManager.AllFactions.FirstOrDefault(f => f.def.permanentEnemy);
+            if (enemy == null || !(parms.target is Map)) return false;
+            ArriveAtEdge(new IncidentParms { target = parms.target, faction = enemy }, parms.points);
             return true;
         }
     }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using AIColonyRival;
 using RimWorld;
+using RimWorld.Planet;
 using Verse;
 using Xunit;
 
@@ -69,6 +70,19 @@ namespace AIColonyRival.Tests
 
         public static Command_Action Gizmo(string labelStart) =>
             Rival.GetGizmos().OfType<Command_Action>().FirstOrDefault(g => g.defaultLabel.StartsWith(labelStart));
+
+        /// <summary>
+        /// Forms a player caravan of all home colonists on the given tile.
+        /// </summary>
+        public static Caravan CaravanAt(int tile)
+        {
+            var caravan = (Caravan)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Caravan);
+            caravan.Tile = tile;
+            caravan.SetFaction(Faction.OfPlayer);
+            foreach (Pawn p in Home.mapPawns.FreeColonists) { p.DeSpawn(); caravan.pawns.Add(p); }
+            Find.WorldObjects.Add(caravan);
+            return caravan;
+        }
 
         /// <summary>
         /// Draws the top window once with the given labels clicked.

@@ -167,16 +167,6 @@ namespace AIColonyRival.Tests
             Assert.Contains("Resource contribution: +30% to parent per tick", outpost.GetInspectString());
         }
 
-        private static Caravan CaravanAtRival()
-        {
-            var caravan = (Caravan)WorldObjectMaker.MakeWorldObject(WorldObjectDefOf.Caravan);
-            caravan.Tile = Game.Rival.Tile;
-            caravan.SetFaction(Faction.OfPlayer);
-            foreach (Pawn p in Game.Home.mapPawns.FreeColonists) { p.DeSpawn(); caravan.pawns.Add(p); }
-            Find.WorldObjects.Add(caravan);
-            return caravan;
-        }
-
         [Fact]
         public void AttackingTheRivalGeneratesItsBaseAndDefeatsIt()
         {
@@ -186,7 +176,7 @@ namespace AIColonyRival.Tests
             Data.techTier = RivalTechTier.Industrial;
             Data.population = 10;
             Data.militaryStrength = 400f;
-            Caravan caravan = CaravanAtRival();
+            Caravan caravan = Game.CaravanAt(Game.Rival.Tile);
             Game.Rival.GetCaravanGizmos(caravan).OfType<Command_Action>().Single(g => g.defaultLabel == "Attack rival colony").ProcessInput();
             Assert.Contains("permanently hostile", ((Dialog_MessageBox)Find.WindowStack.Windows.Single()).text);
             Game.DrawTopWindow("Confirm");
@@ -218,24 +208,12 @@ namespace AIColonyRival.Tests
         {
             Game.Start();
             Game.SetGoodwill(-90);
-            Game.Rival.GetCaravanGizmos(CaravanAtRival()).OfType<Command_Action>().Single().ProcessInput();
+            Game.Rival.GetCaravanGizmos(Game.CaravanAt(Game.Rival.Tile)).OfType<Command_Action>().Single().ProcessInput();
             Assert.Empty(Find.WindowStack.Windows);
             Map map = Game.Rival.Map;
             Assert.Empty(map.listerThings.ThingsOfDef(ThingDefOf.Wall));
             Assert.Empty(map.listerThings.ThingsOfDef(ThingDefOf.Turret_MiniTurret));
             Assert.Equal(2, map.mapPawns.AllPawnsSpawned.Count(p => p.Faction == Game.Rival.Faction));
-        }
-
-        [Fact]
-        public void BaseGenStepOnAnotherParentWarnsAndBuildsTheDefaultBase()
-        {
-            Game.Start();
-            Site site = Find.WorldObjects.AllWorldObjects.OfType<Site>().First();
-            Map map = MapGenerator.GenerateMap(new IntVec3(75, 1, 75), site);
-            new GenStep_RivalBase().Generate(map, new GenStepParams());
-            Assert.Contains("Warning: [AIColonyRival] GenStep_RivalBase: map parent is not a RivalColony, using defaults.", Log.Lines);
-            Assert.Equal(3, map.listerThings.ThingsOfDef(RimWorld.BaseGen.BaseGen.SettlementBuilding).Count);
-            Assert.Empty(map.mapPawns.AllPawnsSpawned);
         }
 
         [Fact]

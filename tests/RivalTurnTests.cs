@@ -58,13 +58,27 @@ namespace AIColonyRival.Tests
         {
             Start(raids: true);
             Game.SetGoodwill(-60);
-            Assert.True(Game.TickUntil(() => Data.scheduledRaid != null, 3_000_000, () => Data.militaryStrength = 2000f));
+            // An industrial rival's raid plans without mech support are dropped until one has it.
+            Assert.True(Game.TickUntil(() => Data.scheduledRaid?.hasMechSupport == true, 3_000_000, () =>
+            {
+                Data.militaryStrength = 2000f;
+                Data.techTier = RivalTechTier.Industrial;
+                Data.lastRaidTick = -9999999;
+                if (Data.scheduledRaid?.hasMechSupport == false) Data.scheduledRaid = null;
+            }));
+            Assert.StartsWith("Their raid is accompanied by mechanoid support units.", Game.LastLetter("Incoming Raid").text);
             Assert.Contains("\"" + Game.Rival.ColonyName + "\" is preparing to attack.", Game.LastLetter("Incoming Raid").text);
 
+            // Reaching Spacer before the raid lands re-arms the raiders.
+            Data.techTier = RivalTechTier.Spacer;
+            ScheduledRaid raid = Data.scheduledRaid;
             float strength = Data.militaryStrength;
             HostGame.RunTicks(750);
             Assert.Null(Data.scheduledRaid);
-            Assert.Contains(Game.Home.mapPawns.AllPawnsSpawned, p => p.Faction == Game.Rival.Faction);
+            var raiders = Game.Home.mapPawns.AllPawnsSpawned.Where(p => p.Faction == Game.Rival.Faction).ToList();
+            Assert.Equal((int)(raid.raidPoints / 100f), raiders.Count);
+            Assert.Equal((int)(raiders.Count * 0.6f), raiders.Count(p => p.equipment.Primary?.def.defName == "Gun_ChargeRifle"));
+            Assert.Equal(System.Math.Max(1, (int)(raid.mechSupportPoints / 100f)), Game.Home.mapPawns.AllPawnsSpawned.Count(p => p.Faction.def.permanentEnemy));
             Assert.True(Data.militaryStrength < strength * 0.75f);
         }
 
@@ -218,9 +232,9 @@ namespace AIColonyRival.Tests
             for (int i = 0; i < 40 && Game.LastLetter("Allied Forces Arrive") == null; i++) EnemyRaid(pirates);
 
             Assert.Contains("(Strike 1)", Game.LastLetter("Allied Forces Arrive").text);
-            Lord lord = Game.Home.lords.Single(l => l.faction == Game.Rival.Faction);
-            Assert.IsType<LordJob_DefendBase>(lord.LordJob);
-            Assert.All(lord.ownedPawns, p => Assert.Same(Game.Home, p.Map));
+            // The aid came through the host's RaidFriendly incident, so the fallback made no lord.
+            Assert.Single(Game.Home.mapPawns.AllPawnsSpawned, p => p.Faction == Game.Rival.Faction);
+            Assert.DoesNotContain(Game.Home.lords, l => l.faction == Game.Rival.Faction);
             Assert.Equal(880f, Data.militaryStrength, 1);
         }
 

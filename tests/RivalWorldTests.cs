@@ -102,11 +102,14 @@ namespace AIColonyRival.Tests
             Assert.Matches("has established an outpost to the (north|south|east|west|northeast|northwest|southeast|southwest)\\.",
                 Game.LastLetter("Rival Colony Expanding").text);
 
-            Map map = GetOrGenerateMapUtility.GetOrGenerateMap(outpost.Tile, outpost.def);
+            Pawn colonist = Game.Home.mapPawns.FreeColonists[0];
+            outpost.GetCaravanGizmos(Game.CaravanAt(outpost.Tile)).OfType<Command_Action>().Single(g => g.defaultLabel == "Attack rival outpost").ProcessInput();
+            Map map = outpost.Map;
+            Assert.Same(map, colonist.Map);
+            Assert.Contains("Warning: [AIColonyRival] GenStep_RivalBase: map parent is not a RivalColony, using defaults.", Log.Lines);
+            Assert.Equal(3, map.listerThings.ThingsOfDef(RimWorld.BaseGen.BaseGen.SettlementBuilding).Count);
             Pawn guard = PawnGenerator.GeneratePawn(new PawnGenerationRequest(PawnKindDefOf.Colonist, rival.Faction));
             GenSpawn.Spawn(guard, map.Center, map);
-            Pawn colonist = Game.Home.mapPawns.FreeColonists[0];
-            GenSpawn.Spawn(colonist, new IntVec3(1, 0, 1), map);
             HostGame.Tick();
             Assert.False(outpost.destroyed);
 
@@ -119,7 +122,8 @@ namespace AIColonyRival.Tests
             Assert.Equal(System.Math.Max(0.7f, growth - 0.1f), rival.Data.growthMultiplier, 3);
             Assert.NotNull(Game.LastLetter("Rival Outpost Destroyed"));
 
-            colonist.DeSpawn();
+            Assert.Empty(outpost.GetCaravanGizmos(Game.CaravanAt(outpost.Tile)));
+            foreach (Pawn p in map.mapPawns.FreeColonists) p.DeSpawn();
             HostGame.Tick();
             Assert.DoesNotContain(outpost, Find.WorldObjects.AllWorldObjects);
             Assert.DoesNotContain(map, Find.Maps);
@@ -158,8 +162,9 @@ namespace AIColonyRival.Tests
             Assert.Contains(data.leaderName, Game.LastLetter("Succession Resolved").text);
 
             int colonists = Game.Home.mapPawns.FreeColonists.Count;
-            Assert.True(Game.TickUntil(() => Game.LastLetter("Defector Arrives") != null, 3_000_000, () => { Ready(); data.population = 6; }));
+            Assert.True(Game.TickUntil(() => Game.LastLetter("Defector Arrives") != null, 3_000_000, () => { Ready(); data.population = 6; data.techTier = RivalTechTier.Industrial; }));
             Assert.Equal(colonists + 1, Game.Home.mapPawns.FreeColonists.Count);
+            Assert.Single(Game.Home.mapPawns.FreeColonists, p => p.equipment.Primary?.def.defName == "Gun_AssaultRifle");
             Assert.Equal(5, data.population);
 
             var outpost = (RivalOutpost)WorldObjectMaker.MakeWorldObject(DefDatabase<WorldObjectDef>.GetNamed("RivalOutpostSettlement"));
