@@ -37,6 +37,16 @@ namespace RimWorld
         protected virtual bool TryExecuteWorker(IncidentParms parms) => false;
 
         /// <summary>
+        /// Brings the parms' faction in at the map edge with the parms' points, when both are given.
+        /// </summary>
+        protected static bool ArriveIfPossible(IncidentParms parms)
+        {
+            if (parms.faction == null || !(parms.target is Map)) return false;
+            ArriveAtEdge(parms, parms.points);
+            return true;
+        }
+
+        /// <summary>
         /// Spawns a group of the faction's pawns at one edge of the map.
         /// </summary>
         protected static List<Pawn> ArriveAtEdge(IncidentParms parms, float points)
@@ -52,22 +62,12 @@ namespace RimWorld
     public class IncidentWorker_RaidEnemy : IncidentWorker
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        protected override bool TryExecuteWorker(IncidentParms parms)
-        {
-            if (parms.faction == null || !(parms.target is Map)) return false;
-            ArriveAtEdge(parms, parms.points);
-            return true;
-        }
+        protected override bool TryExecuteWorker(IncidentParms parms) => ArriveIfPossible(parms);
     }
 
     public class IncidentWorker_RaidFriendly : IncidentWorker
     {
-        protected override bool TryExecuteWorker(IncidentParms parms)
-        {
-            if (parms.faction == null || !(parms.target is Map)) return false;
-            ArriveAtEdge(parms, parms.points);
-            return true;
-        }
+        protected override bool TryExecuteWorker(IncidentParms parms) => ArriveIfPossible(parms);
     }
 
     public class IncidentWorker_MechCluster : IncidentWorker
@@ -75,13 +75,8 @@ namespace RimWorld
         /// <summary>
         /// The parms carry no faction, so the pawns come from the game's permanent enemy.
         /// </summary>
-        protected override bool TryExecuteWorker(IncidentParms parms)
-        {
-            Faction enemy = Find.FactionManager.AllFactions.FirstOrDefault(f => f.def.permanentEnemy);
-            if (enemy == null || !(parms.target is Map)) return false;
-            ArriveAtEdge(new IncidentParms { target = parms.target, faction = enemy }, parms.points);
-            return true;
-        }
+        protected override bool TryExecuteWorker(IncidentParms parms) =>
+            ArriveIfPossible(new IncidentParms { target = parms.target, faction = Find.FactionManager.AllFactions.FirstOrDefault(f => f.def.permanentEnemy), points = parms.points });
     }
 
     public class IncidentWorker_TraderCaravanArrival : IncidentWorker
