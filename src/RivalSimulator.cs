@@ -5,7 +5,7 @@
  * recruitment, random setbacks on a cooldown and daily memory pruning, all by changing the
  * RivalColonyData it is given. GetNewMilestones compares the data against fixed thresholds and
  * returns a message for each threshold whose key is not yet in achievedMilestones, recording the
- * key so it is reported once; the tech check and setbacks write into that same list.
+ * key so it is reported once, tech tiers included; setbacks write their own keys into that same list.
  */
 using System.Linq;
 using System;
@@ -175,13 +175,11 @@ namespace AIColonyRival
         }
 
         /// <summary>
-        /// Moves straight to the highest tier whose threshold techProgress has passed, so a jump
-        /// over two thresholds records only the higher tier's key, such as tech_Industrial.
+        /// Moves straight to the highest tier whose threshold techProgress has passed. It records no
+        /// milestone key: GetNewMilestones records tech_{tier} when it sends that tier's letter.
         /// </summary>
         private static void CheckTechAdvancement(RivalColonyData data)
         {
-            RivalTechTier oldTier = data.techTier;
-
             if (data.techProgress >= SpacerThreshold && data.techTier < RivalTechTier.Spacer)
             {
                 data.techTier = RivalTechTier.Spacer;
@@ -193,11 +191,6 @@ namespace AIColonyRival
             else if (data.techProgress >= MedievalThreshold && data.techTier < RivalTechTier.Medieval)
             {
                 data.techTier = RivalTechTier.Medieval;
-            }
-
-            if (data.techTier != oldTier)
-            {
-                data.achievedMilestones.Add($"tech_{data.techTier}");
             }
         }
 

@@ -58,6 +58,8 @@ namespace AIColonyRival.Tests
             Assert.True(data.techTier >= RivalTechTier.Medieval);
             var updates = Find.LetterStack.letters.Where(l => l.label == "Rival Colony Update").Select(l => l.text).ToList();
             Assert.Contains("The rival colony has fortified their defenses. Attacking them will be challenging.", updates);
+            // The tier was reached on its own, so its letter must still have come.
+            Assert.Contains("The rival colony has advanced to medieval technology. They now have smithing and stronger weapons.", updates);
             Assert.Equal(updates.Count, updates.Distinct().Count());
             Assert.Empty(RivalSimulator.GetNewMilestones(data));
         }
