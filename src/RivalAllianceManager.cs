@@ -1,8 +1,8 @@
 /*
  * Runs the player's alliance with a rival colony. It ends the alliance when goodwill falls below
  * -10 or 60 days pass. It sends troops to a raided player map, trying the game's friendly-raid
- * incident first and spawning a combat group by hand as the fallback. Each aid call raises the
- * rival's strike count and costs it strength and food, so repeated aid from the same ally gets
+ * incident first and spawning a combat group by hand as the fallback. Each aid that arrives raises
+ * the rival's strike count and costs it strength and food, so repeated aid from the same ally gets
  * weaker.
  */
 using RimWorld;
@@ -79,9 +79,10 @@ namespace AIColonyRival
             float aidPoints = Mathf.Max(baseStrength * strikePenalty, 20f);
 
             // Try to fire a nearby-raid-style incident for the ally faction
-            // We use a friendly incident worker if available, otherwise manual spawn
-            if (!TryFireRaidFriendly(rival, targetMap, aidPoints))
-                TrySpawnAidPawns(rival, targetMap, aidPoints);
+            // We use a friendly incident worker if available, otherwise manual spawn; when neither
+            // brings troops, nothing is paid and no letter is sent.
+            if (!TryFireRaidFriendly(rival, targetMap, aidPoints) && !TrySpawnAidPawns(rival, targetMap, aidPoints))
+                return;
 
             // And that comes at the cost of military strength and food
             data.allianceStrikes++;
@@ -133,11 +134,13 @@ namespace AIColonyRival
             System.Collections.Generic.List<Pawn> pawns;
             try
             {
-                // Any exception during generation is treated as failure, and nothing is spawned.
+                // Any exception during generation is logged and treated as failure, and nothing
+                // is spawned.
                 pawns = PawnGroupMakerUtility.GeneratePawns(groupParms, true).ToList();
             }
-            catch
+            catch (System.Exception ex)
             {
+                Log.Warning("[AIColonyRival] Could not generate allied aid pawns: " + ex.Message);
                 return false;
             }
 

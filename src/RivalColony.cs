@@ -115,6 +115,8 @@ namespace AIColonyRival
         protected override void Tick()
         {
             base.Tick();
+            // A map that base.Tick has just dropped ends the visit, so the flag is cleared first.
+            if (!HasMap) playerRaidDetected = false;
             // There is nothing to check until a caravan has entered and generated the map, and
             // nothing after defeat.
             if (!HasMap || data.destroyed) return;
@@ -288,11 +290,12 @@ namespace AIColonyRival
             if (data.heldPrisoners.Count > 0 && data.ransomDemand > 0)
             {
                 // The name is resolved when the gizmo is built, by matching the first held
-                // prisoner ID against pawns on a player home map. With no map or no match, it
-                // reads "your colonist".
+                // prisoner ID against pawns on a player home map, then among the world pawns that
+                // hold captives. With no match, it reads "your colonist".
                 string prisonerName = data.heldPrisoners.Count > 0
                     ? Find.AnyPlayerHomeMap?.mapPawns.AllPawns
                         .FirstOrDefault(p => p.thingIDNumber == data.heldPrisoners[0])?.LabelShort
+                      ?? Find.WorldPawns.AllPawnsAlive.FirstOrDefault(p => p.thingIDNumber == data.heldPrisoners[0])?.LabelShort
                       ?? "your colonist"
                     : "your colonist";
 
@@ -310,13 +313,13 @@ namespace AIColonyRival
                             Messages.Message("Not enough silver to pay the ransom.", MessageTypeDefOf.RejectInput);
                             return;
                         }
-                        // Only the first prisoner ID is passed to the release call, but the whole
-                        // list is cleared and the negotiation flag dropped.
-                        int pawnId = data.heldPrisoners[0];
+                        // Every held prisoner is released, as the whole list is cleared and the
+                        // negotiation flag dropped.
+                        List<int> pawnIds = data.heldPrisoners.ToList();
                         data.heldPrisoners.Clear();
                         data.pendingNegotiation = false;
                         Faction.TryAffectGoodwillWith(Faction.OfPlayer, 15, true);
-                        RivalInteractionManager.ReleaseCapturedSpy(pawnId);
+                        foreach (int pawnId in pawnIds) RivalInteractionManager.ReleaseCapturedSpy(pawnId);
                         Find.LetterStack.ReceiveLetter(
                             "Prisoner Released",
                             $"{prisonerName} has been released by \"{ColonyName}\" following payment of the ransom.",

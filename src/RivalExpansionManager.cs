@@ -71,15 +71,15 @@ namespace AIColonyRival
 
         /// <summary>
         /// Splits the angle between tile centres into eight 45-degree sectors centred on the
-        /// compass points, taking +x as east and +z as north. An offset of (1, 0, 1) gives 45
-        /// degrees, which is northeast.
+        /// compass points, taking +x as east and +y, the world's polar axis, as north. An offset
+        /// of (1, 1, 0) gives 45 degrees, which is northeast.
         /// </summary>
         private static string GetDirectionLabel(int fromTile, int toTile)
         {
             var fromPos = Find.WorldGrid.GetTileCenter(fromTile);
             var toPos = Find.WorldGrid.GetTileCenter(toTile);
             var dir = toPos - fromPos;
-            float angle = UnityEngine.Mathf.Atan2(dir.z, dir.x) * UnityEngine.Mathf.Rad2Deg;
+            float angle = UnityEngine.Mathf.Atan2(dir.y, dir.x) * UnityEngine.Mathf.Rad2Deg;
 
             if (angle >= -22.5f && angle < 22.5f) return "east";
             if (angle >= 22.5f && angle < 67.5f) return "northeast";

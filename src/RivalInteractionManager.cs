@@ -253,8 +253,8 @@ namespace AIColonyRival
             };
             IncidentDef raidDef = IncidentDefOf.RaidEnemy;
             if (!raidDef.Worker.CanFireNow(parms)) return;
-            // Any spawned raiders exist once this returns, which the Spacer re-equip step below
-            // depends on.
+            // The raiders are on the map once this returns, spawned or still in their drop pods,
+            // which the Spacer re-equip step below depends on.
             raidDef.Worker.TryExecute(parms);
 
             if (data.techTier == RivalTechTier.Spacer)
@@ -295,6 +295,10 @@ namespace AIColonyRival
                     // Stores the pawn's ID, not the pawn; ransom payment and spy release later
                     // look the pawn up by this number.
                     data.heldPrisoners.Add(abducted.thingIDNumber);
+                    // The hostage leaves the map for the world pawns, where ReleaseCapturedSpy
+                    // finds it again, as a caught spy does.
+                    abducted.DeSpawn(DestroyMode.WillReplace);
+                    Find.WorldPawns.PassToWorld(abducted, PawnDiscardDecideMode.KeepForever);
                     data.ransomDemand = ransomAmount;
                     // 600000 ticks is the 10 days quoted in the letter.
                     data.ransomDeadlineTick = abductTick + 600000;
@@ -321,8 +325,8 @@ namespace AIColonyRival
         }
 
         /// <summary>
-        /// Re-arms about 60% of the rival's spawned, non-dead pawns on the map. The count is
-        /// truncated, so 4 attackers give 2 and a lone attacker gets none.
+        /// Re-arms about 60% of the rival's non-dead pawns on the map, landed or in drop pods. The
+        /// count is truncated, so 4 attackers give 2 and a lone attacker gets none.
         /// </summary>
         private static void ApplySpacerEquipment(Faction rivalFaction, Map targetMap)
         {
@@ -331,7 +335,8 @@ namespace AIColonyRival
             // Returns only when both defs are missing; either one alone is still applied.
             if (chargeRifle == null && shieldBeltDef == null) return;
 
-            List<Pawn> attackers = targetMap.mapPawns.AllPawnsSpawned
+            // AllPawns includes raiders still in their drop pods, which are not spawned yet.
+            List<Pawn> attackers = targetMap.mapPawns.AllPawns
                 .Where(p => p.Faction == rivalFaction && !p.Dead).ToList();
 
             int equipCount = (int)(attackers.Count * 0.6f);
@@ -662,12 +667,13 @@ namespace AIColonyRival
 
         private static string GetPrisonerDisplayName(RivalColonyData data)
         {
-            // Falls back to "your agent" when no prisoner is held or the first held ID is not a
-            // pawn on the home map.
+            // Falls back to "your agent" when no prisoner is held or the first held ID is neither
+            // a pawn on the home map nor a living world pawn, where captives are kept.
             if (data.heldPrisoners.Count == 0) return "your agent";
             int id = data.heldPrisoners[0];
             Map map = Find.AnyPlayerHomeMap;
-            Pawn p = map?.mapPawns.AllPawns.FirstOrDefault(x => x.thingIDNumber == id);
+            Pawn p = map?.mapPawns.AllPawns.FirstOrDefault(x => x.thingIDNumber == id)
+                ?? Find.WorldPawns.AllPawnsAlive.FirstOrDefault(x => x.thingIDNumber == id);
             return p?.LabelShort ?? "your agent";
         }
 

@@ -155,10 +155,10 @@ namespace AIColonyRival
             Vector3 fromPos = Find.WorldGrid.GetTileCenter(fromTile);
             Vector3 toPos   = Find.WorldGrid.GetTileCenter(toTile);
             Vector3 diff    = toPos - fromPos;
-            // The angle lies in the world x/z plane, with positive x read as east and positive z
-            // as north, and is cut into 45-degree sectors; a difference of x 1, z 1 gives 45
-            // degrees, so northeast.
-            float angle     = Mathf.Atan2(diff.z, diff.x) * Mathf.Rad2Deg;
+            // The angle lies in the world x/y plane, with positive x read as east and positive y,
+            // the polar axis, as north, and is cut into 45-degree sectors; a difference of x 1,
+            // y 1 gives 45 degrees, so northeast.
+            float angle     = Mathf.Atan2(diff.y, diff.x) * Mathf.Rad2Deg;
             if (angle >= -22.5f && angle < 22.5f)    return "east";
             if (angle >= 22.5f  && angle < 67.5f)    return "northeast";
             if (angle >= 67.5f  && angle < 112.5f)   return "north";

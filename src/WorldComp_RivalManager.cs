@@ -328,11 +328,11 @@ namespace AIColonyRival
             {
                 // Read before the list is cleared, because the lookup uses the first held id.
                 string name = GetPrisonerDisplayName(data);
-                int capturedSpyId = data.heldPrisoners.Count > 0 ? data.heldPrisoners[0] : -1;
+                List<int> capturedIds = data.heldPrisoners.ToList();
                 data.heldPrisoners.Clear();
                 data.pendingNegotiation = false;
                 rivalFaction.TryAffectGoodwillWith(Faction.OfPlayer, 15, true, true, null, null);
-                if (capturedSpyId >= 0) RivalInteractionManager.ReleaseCapturedSpy(capturedSpyId);
+                foreach (int capturedSpyId in capturedIds) RivalInteractionManager.ReleaseCapturedSpy(capturedSpyId);
                 Find.LetterStack.ReceiveLetter(
                     "Prisoner Released",
                     $"{name} has been released following payment of the ransom.",

@@ -205,8 +205,8 @@ namespace Verse
         }
 
         /// <summary>
-        /// One game tick: the faction manager, every world component, every world object, then
-        /// each map whose parent asks for its removal (and the parent too, when it asks).
+        /// One game tick: the faction manager, every world component, every world object (a map
+        /// parent drops its map in its own Tick), then the drop pods due on each map.
         /// </summary>
         public static void Tick()
         {
@@ -216,13 +216,7 @@ namespace Verse
             foreach (WorldComponent c in game.world.components.ToList()) c.WorldComponentTick();
             foreach (WorldObject o in game.world.worldObjects.AllWorldObjects.ToList())
                 if (!o.Destroyed) o.DoTick();
-            foreach (MapParent parent in game.world.worldObjects.MapParents.Where(p => p.HasMap).ToList())
-            {
-                if (!parent.ShouldRemoveMapNow(out bool alsoRemoveWorldObject)) continue;
-                game.maps.Remove(parent.Map);
-                parent.Map = null;
-                if (alsoRemoveWorldObject) parent.Destroy();
-            }
+            foreach (Map map in game.maps.ToList()) map.mapPawns.LandDropPods();
         }
 
         public static void RunTicks(int count)

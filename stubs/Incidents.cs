@@ -1,6 +1,6 @@
 /*
  * Stand-in for the host game: incidents (an enemy or friendly raid that spawns the faction's pawns
- * at the target map's edge, a mech cluster that does the same for the game's permanent enemy, a
+ * at the target map's edge, or lands them there by drop pod a tick later, a mech cluster that does the same for the game's permanent enemy, a
  * trader caravan that arrives with a letter), pawn groups worth a number of points, lords that own
  * pawns, and BaseGen resolving the pushed symbols plainly.
  */
@@ -47,14 +47,20 @@ namespace RimWorld
         }
 
         /// <summary>
-        /// Spawns a group of the faction's pawns at one edge of the map.
+        /// Spawns a group of the faction's pawns at one edge of the map; arriving by drop pod, they
+        /// spawn when the pods land on the next tick.
         /// </summary>
         protected static List<Pawn> ArriveAtEdge(IncidentParms parms, float points)
         {
             var map = (Map)parms.target;
             var pawns = PawnGroupMakerUtility.GeneratePawns(new PawnGroupMakerParms { groupKind = PawnGroupKindDefOf.Combat, faction = parms.faction, points = points, tile = map.Tile }).ToList();
             CellFinder.TryFindRandomEdgeCellWith(c => c.Standable(map), map, 0f, out IntVec3 edge);
-            foreach (Pawn p in pawns) GenSpawn.Spawn(p, CellFinder.RandomSpawnCellForPawnNear(edge, map, 4), map);
+            foreach (Pawn p in pawns)
+            {
+                IntVec3 cell = CellFinder.RandomSpawnCellForPawnNear(edge, map, 4);
+                if (parms.raidArrivalMode == PawnsArrivalModeDefOf.EdgeDrop) map.mapPawns.inDropPods.Add((p, cell));
+                else GenSpawn.Spawn(p, cell, map);
+            }
             return pawns;
         }
     }

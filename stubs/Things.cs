@@ -214,14 +214,23 @@ namespace Verse
     public class MapPawns
     {
         private readonly Map map;
-        internal readonly List<Pawn> carried = new List<Pawn>();
+        /// <summary>
+        /// Pawns still in incoming drop pods: on the map but not spawned until the pods land.
+        /// </summary>
+        internal readonly List<(Pawn pawn, IntVec3 cell)> inDropPods = new List<(Pawn, IntVec3)>();
         public MapPawns(Map map) { this.map = map; }
 
         public List<Pawn> AllPawnsSpawned => map.things.OfType<Pawn>().ToList();
-        public List<Pawn> AllPawns => AllPawnsSpawned;
+        public List<Pawn> AllPawns => AllPawnsSpawned.Concat(inDropPods.Select(d => d.pawn)).ToList();
         public List<Pawn> FreeColonists => AllPawnsSpawned.Where(p => p.Faction != null && p.Faction.IsPlayer).ToList();
         public bool AnyColonistSpawned => FreeColonists.Any(p => !p.Dead);
         public bool AnyPawnBlockingMapRemoval => AnyColonistSpawned;
+
+        internal void LandDropPods()
+        {
+            foreach (var (pawn, cell) in inDropPods) GenSpawn.Spawn(pawn, cell, map);
+            inDropPods.Clear();
+        }
     }
 
     public class ListerThings

@@ -164,14 +164,15 @@ namespace RimWorld.Planet
     }
 
     /// <summary>
-    /// A flat square of tiles; tile id = z * width + x, north is +z. Distances count king moves.
+    /// A flat square of tiles; tile id = y * width + x, north is +y as on the host's globe.
+    /// Distances count king moves.
     /// </summary>
     public class WorldGrid
     {
         public int width = 30;
         public int TilesCount => width * width;
 
-        public Vector3 GetTileCenter(int tile) => new Vector3(tile % width, 0f, tile / width);
+        public Vector3 GetTileCenter(int tile) => new Vector3(tile % width, tile / width, 0f);
 
         public int TraversalDistanceBetween(int start, int end, bool passImpassable = true, int maxDist = int.MaxValue)
         {
@@ -246,6 +247,17 @@ namespace RimWorld.Planet
         public bool HasMap => Map != null;
 
         public virtual MapGeneratorDef MapGeneratorDef => def?.mapGenerator;
+
+        /// <summary>
+        /// Drops the map, and the world object too when asked, once ShouldRemoveMapNow says so.
+        /// </summary>
+        protected override void Tick()
+        {
+            if (!HasMap || !ShouldRemoveMapNow(out bool alsoRemoveWorldObject)) return;
+            Current.Game.maps.Remove(Map);
+            Map = null;
+            if (alsoRemoveWorldObject) Destroy();
+        }
 
         public virtual bool ShouldRemoveMapNow(out bool alsoRemoveWorldObject)
         {

@@ -193,6 +193,16 @@ namespace AIColonyRival.Tests
             Assert.Single(Data.memory, m => m.eventKey == "PlayerAttackedUs");
             Assert.Equal(4.5f, Data.defenseLevel, 2);
 
+            // Going home ends the visit, so the next attack damages the rival again.
+            foreach (Pawn p in map.mapPawns.FreeColonists) { p.DeSpawn(); GenSpawn.Spawn(p, Game.Home.Center, Game.Home); }
+            HostGame.Tick();
+            Assert.False(Game.Rival.HasMap);
+            Game.Rival.GetCaravanGizmos(Game.CaravanAt(Game.Rival.Tile)).OfType<Command_Action>().Single().ProcessInput();
+            map = Game.Rival.Map;
+            defenders = map.mapPawns.AllPawnsSpawned.Where(p => p.Faction == Game.Rival.Faction).ToList();
+            HostGame.Tick();
+            Assert.Equal(2, Data.memory.Count(m => m.eventKey == "PlayerAttackedUs"));
+
             foreach (Pawn d in defenders) d.Kill();
             HostGame.Tick();
             Assert.NotNull(Game.LastLetter("Rival Colony Defeated!"));

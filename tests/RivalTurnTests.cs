@@ -80,6 +80,14 @@ namespace AIColonyRival.Tests
             Assert.Equal((int)(raiders.Count * 0.6f), raiders.Count(p => p.equipment.Primary?.def.defName == "Gun_ChargeRifle"));
             Assert.Equal(System.Math.Max(1, (int)(raid.mechSupportPoints / 100f)), Game.Home.mapPawns.AllPawnsSpawned.Count(p => p.Faction.def.permanentEnemy));
             Assert.True(Data.militaryStrength < strength * 0.75f);
+
+            // Raiders still in their drop pods when the raid fires are re-armed too.
+            foreach (Pawn p in raiders) p.Kill();
+            Data.scheduledRaid = new ScheduledRaid(Find.TickManager.TicksGame, 500f, PawnsArrivalModeDefOf.EdgeDrop, null);
+            HostGame.RunTicks(250);
+            raiders = Game.Home.mapPawns.AllPawnsSpawned.Where(p => p.Faction == Game.Rival.Faction).ToList();
+            Assert.Equal(5, raiders.Count);
+            Assert.Equal(3, raiders.Count(p => p.equipment.Primary?.def.defName == "Gun_ChargeRifle"));
         }
 
         [Fact]
@@ -97,11 +105,15 @@ namespace AIColonyRival.Tests
         public void PayingTheRansomTakesSilverAndReleasesThePrisoner()
         {
             Start();
+            var colonists = Game.Home.mapPawns.FreeColonists;
             ChoiceLetter letter = TakeHostage();
+            Pawn hostage = colonists.Single(p => p.thingIDNumber == Data.heldPrisoners[0]);
+            Assert.False(hostage.Spawned);
             int ransom = Data.ransomDemand, goodwill = Game.Goodwill;
             letter.Choose("Pay");
             Assert.Equal(1000 - ransom, Game.Silver);
             Assert.Empty(Data.heldPrisoners);
+            Assert.Same(Game.Home, hostage.Map);
             Assert.Equal(goodwill + 15, Game.Goodwill);
             Assert.NotNull(Game.LastLetter("Prisoner Released"));
         }
@@ -126,12 +138,25 @@ namespace AIColonyRival.Tests
         {
             Start();
             TakeHostage();
+            // A spy caught while the hostage is held is a second prisoner; the ransom frees both.
+            Pawn agent = Game.Home.mapPawns.FreeColonists.First(p => p.thingIDNumber != Data.heldPrisoners[0]);
+            Data.defenseLevel = 20f;
+            Data.militaryStrength = 500f;
+            for (int i = 0; i < 50 && Data.heldPrisoners.Count < 2; i++)
+            {
+                Data.activeMission = new SpyMission(SpyMissionType.SabotageResources, agent.thingIDNumber, Find.TickManager.TicksGame - 120000);
+                SpyMissionResolver.TryResolve(Game.Rival);
+            }
+            var held = Data.heldPrisoners.ToList();
+            Assert.Equal(2, held.Count);
             int ransom = Data.ransomDemand;
             Command_Action pay = Game.Gizmo("Pay Ransom");
             Assert.Equal($"Pay Ransom ({ransom} silver)", pay.defaultLabel);
+            Assert.EndsWith($"release of {Find.WorldPawns.AllPawnsAlive.Single(p => p.thingIDNumber == held[0]).LabelShort}.", pay.defaultDesc);
             pay.ProcessInput();
             Assert.Equal(1000 - ransom, Game.Silver);
             Assert.Empty(Data.heldPrisoners);
+            Assert.All(held, id => Assert.Contains(Game.Home.mapPawns.FreeColonists, p => p.thingIDNumber == id));
             Assert.Null(Game.Gizmo("Pay Ransom"));
         }
 

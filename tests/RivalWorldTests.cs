@@ -101,8 +101,11 @@ namespace AIColonyRival.Tests
             Assert.Same(rival, outpost.parentColony);
             Assert.Contains(outpost, Find.WorldObjects.AllWorldObjects);
             Assert.InRange(Find.WorldGrid.TraversalDistanceBetween(rival.Tile, outpost.Tile), 3, 10);
-            Assert.Matches("has established an outpost to the (north|south|east|west|northeast|northwest|southeast|southwest)\\.",
-                Game.LastLetter("Rival Colony Expanding").text);
+            // The letter names the 45-degree sector of the outpost's offset, y pointing north.
+            string[] compass = { "east", "northeast", "north", "northwest", "west", "southwest", "south", "southeast" };
+            int dx = outpost.Tile % 30 - rival.Tile % 30, dy = outpost.Tile / 30 - rival.Tile / 30;
+            string direction = compass[((int)System.Math.Round(System.Math.Atan2(dy, dx) / (System.Math.PI / 4)) + 8) % 8];
+            Assert.Contains($"has established an outpost to the {direction}.", Game.LastLetter("Rival Colony Expanding").text);
 
             Pawn colonist = Game.Home.mapPawns.FreeColonists[0];
             outpost.GetCaravanGizmos(Game.CaravanAt(outpost.Tile)).OfType<Command_Action>().Single(g => g.defaultLabel == "Attack rival outpost").ProcessInput();
