@@ -1,8 +1,9 @@
 /*
  * Stand-in for the host game: incidents (an enemy or friendly raid that spawns the faction's pawns
- * at the target map's edge, or lands them there by drop pod a tick later, a mech cluster that does the same for the game's permanent enemy, a
- * trader caravan that arrives with a letter), pawn groups worth a number of points, lords that own
- * pawns, and BaseGen resolving the pushed symbols plainly.
+ * at the target map's edge, or lands them there by drop pod a tick later, a mech cluster that does
+ * the same for the game's permanent enemy, a trader caravan that arrives with a letter), pawn
+ * groups worth a number of points, lords that own pawns, and BaseGen resolving the pushed symbols
+ * plainly.
  */
 using System.Collections.Generic;
 using System.Linq;
