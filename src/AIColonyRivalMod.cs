@@ -22,65 +22,65 @@ namespace AIColonyRival
             // reads the settings sees the saved state.
             Settings = GetSettings<RivalModSettings>();
 
-            var h = new Harmony("Galvifen.AIColonyRival");
+            var harmony = new Harmony("Galvifen.AIColonyRival");
             // PatchAll scans this assembly for [HarmonyPatch] classes, such as the raid-aid and
             // faction-defeat patches, and applies them under one Harmony ID.
-            h.PatchAll(Assembly.GetExecutingAssembly());
+            harmony.PatchAll(Assembly.GetExecutingAssembly());
         }
 
         public override string SettingsCategory() => "AI Colony Rival";
 
         public override void DoSettingsWindowContents(Rect inRect)
         {
-            Listing_Standard s = new Listing_Standard();
-            s.Begin(inRect);
+            Listing_Standard listing = new Listing_Standard();
+            listing.Begin(inRect);
 
-            s.Label("<color=#DD4422>━━━  General  ━━━</color>");
-            s.Label($"Difficulty Multiplier: {RivalModSettings.difficultyMultiplier:F1}");
-            RivalModSettings.difficultyMultiplier = s.Slider(RivalModSettings.difficultyMultiplier, 0.25f, 3.00f);
-            s.Gap(4);
+            listing.Label("<color=#DD4422>━━━  General  ━━━</color>");
+            listing.Label($"Difficulty Multiplier: {RivalModSettings.difficultyMultiplier:F1}");
+            RivalModSettings.difficultyMultiplier = listing.Slider(RivalModSettings.difficultyMultiplier, 0.25f, 3.00f);
+            listing.Gap(4);
 
-            s.Label($"Event Frequency: {RivalModSettings.eventFrequency:F1}");
-            RivalModSettings.eventFrequency = s.Slider(RivalModSettings.eventFrequency, 0.25f, 3.00f);
-            s.Gap(4);
+            listing.Label($"Event Frequency: {RivalModSettings.eventFrequency:F1}");
+            RivalModSettings.eventFrequency = listing.Slider(RivalModSettings.eventFrequency, 0.25f, 3.00f);
+            listing.Gap(4);
 
-            s.Label($"Spawn Min Distance (tiles): {RivalModSettings.spawnMinDistance}");
+            listing.Label($"Spawn Min Distance (tiles): {RivalModSettings.spawnMinDistance}");
             // Casting the float slider result to int truncates it, so the stored distance is
             // always a whole number of tiles between 2 and 10.
-            RivalModSettings.spawnMinDistance = (int)s.Slider(RivalModSettings.spawnMinDistance, 2, 10);
-            s.Gap(4);
+            RivalModSettings.spawnMinDistance = (int)listing.Slider(RivalModSettings.spawnMinDistance, 2, 10);
+            listing.Gap(4);
 
-            s.Label($"Spawn Max Distance (tiles): {RivalModSettings.spawnMaxDistance}");
-            RivalModSettings.spawnMaxDistance = (int)s.Slider(RivalModSettings.spawnMaxDistance, 5, 30);
-            s.Gap(4);
+            listing.Label($"Spawn Max Distance (tiles): {RivalModSettings.spawnMaxDistance}");
+            RivalModSettings.spawnMaxDistance = (int)listing.Slider(RivalModSettings.spawnMaxDistance, 5, 30);
+            listing.Gap(4);
 
             // Keeps max strictly above min after both sliders move. For example, min 10 and max 5
             // becomes max 11. Since min tops out at 10, the corrected max never goes past 11.
             if (RivalModSettings.spawnMaxDistance <= RivalModSettings.spawnMinDistance)
                 RivalModSettings.spawnMaxDistance = RivalModSettings.spawnMinDistance + 1;
 
-            s.Gap(8);
-            s.Label("<color=#DD4422>━━━  Events  ━━━</color>");
-            s.CheckboxLabeled("Enable rival trade caravans", ref RivalModSettings.enableTradeCaravans);
-            s.Gap(4);
-            s.CheckboxLabeled("Enable rival raids", ref RivalModSettings.enableRivalRaids);
-            s.Gap(4);
-            s.CheckboxLabeled("Enable diplomacy events", ref RivalModSettings.enableDiplomacy);
-            s.Gap(4);
-            s.CheckboxLabeled("Enable milestone notifications", ref RivalModSettings.enableMilestoneLetters);
-            s.Gap(12);
+            listing.Gap(8);
+            listing.Label("<color=#DD4422>━━━  Events  ━━━</color>");
+            listing.CheckboxLabeled("Enable rival trade caravans", ref RivalModSettings.enableTradeCaravans);
+            listing.Gap(4);
+            listing.CheckboxLabeled("Enable rival raids", ref RivalModSettings.enableRivalRaids);
+            listing.Gap(4);
+            listing.CheckboxLabeled("Enable diplomacy events", ref RivalModSettings.enableDiplomacy);
+            listing.Gap(4);
+            listing.CheckboxLabeled("Enable milestone notifications", ref RivalModSettings.enableMilestoneLetters);
+            listing.Gap(12);
 
-            s.Label("<color=#DD4422>━━━  Simulation  ━━━</color>");
-            s.Label($"Simulation Speed Multiplier: {RivalModSettings.simulationSpeed:F1}");
-            RivalModSettings.simulationSpeed = s.Slider(RivalModSettings.simulationSpeed, 0.5f, 3.00f);
-            s.Gap(4);
+            listing.Label("<color=#DD4422>━━━  Simulation  ━━━</color>");
+            listing.Label($"Simulation Speed Multiplier: {RivalModSettings.simulationSpeed:F1}");
+            RivalModSettings.simulationSpeed = listing.Slider(RivalModSettings.simulationSpeed, 0.5f, 3.00f);
+            listing.Gap(4);
 
             // Resets the stored values; the sliders show the defaults on the next frame because
             // they read the static fields every redraw.
-            if (s.ButtonText("Reset to Defaults"))
+            if (listing.ButtonText("Reset to Defaults"))
                 RivalModSettings.ResetToDefaults();
 
-            s.End();
+            listing.End();
         }
     }
 }

@@ -319,7 +319,7 @@ namespace AIColonyRival
                         data.heldPrisoners.Clear();
                         data.pendingNegotiation = false;
                         Faction.TryAffectGoodwillWith(Faction.OfPlayer, 15, true);
-                        foreach (int pawnId in pawnIds) RivalInteractionManager.ReleaseCapturedSpy(pawnId);
+                        foreach (int pawnId in pawnIds) RivalInteractionManager.ReleasePrisoner(pawnId);
                         Find.LetterStack.ReceiveLetter(
                             "Prisoner Released",
                             $"{prisonerName} has been released by \"{ColonyName}\" following payment of the ransom.",
@@ -487,8 +487,8 @@ namespace AIColonyRival
 
             // The alliance and goodwill changes above take effect before the map is fetched or
             // generated with this world object's def.
-            Map orGenerateMap = GetOrGenerateMapUtility.GetOrGenerateMap(Tile, def);
-            if (orGenerateMap == null)
+            Map map = GetOrGenerateMapUtility.GetOrGenerateMap(Tile, def);
+            if (map == null)
             {
                 Messages.Message("Could not generate the rival colony map.", MessageTypeDefOf.RejectInput, historical: false);
                 return;
@@ -496,7 +496,7 @@ namespace AIColonyRival
 
             // The caravan enters from the map edge, and once its colonists are spawned the next
             // Tick applies the raid damage.
-            CaravanEnterMapUtility.Enter(caravan, orGenerateMap, CaravanEnterMode.Edge);
+            CaravanEnterMapUtility.Enter(caravan, map, CaravanEnterMode.Edge);
         }
 
         private bool SpyButtonDisabled(out string reason)
@@ -512,12 +512,12 @@ namespace AIColonyRival
             // A colonist qualifies if free, not downed or dead, with a Social skill that is not
             // totally disabled and is at level 5 or more. A pawn with no skills tracker yields
             // null, which the == false test rejects.
-            bool hasYoungColonist = playerMap != null && playerMap.mapPawns.FreeColonists
+            bool hasEligibleSpy = playerMap != null && playerMap.mapPawns.FreeColonists
                 .Any(p => !p.Downed && !p.Dead &&
                           p.skills?.GetSkill(SkillDefOf.Social)?.TotallyDisabled == false &&
                           (p.skills?.GetSkill(SkillDefOf.Social)?.Level ?? 0) >= 5);
 
-            if (!hasYoungColonist)
+            if (!hasEligibleSpy)
             {
                 reason = "No colonist with Social ≥ 5 is available.";
                 return true;

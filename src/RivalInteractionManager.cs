@@ -295,7 +295,7 @@ namespace AIColonyRival
                     // Stores the pawn's ID, not the pawn; ransom payment and spy release later
                     // look the pawn up by this number.
                     data.heldPrisoners.Add(abducted.thingIDNumber);
-                    // The hostage leaves the map for the world pawns, where ReleaseCapturedSpy
+                    // The hostage leaves the map for the world pawns, where ReleasePrisoner
                     // finds it again, as a caught spy does.
                     abducted.DeSpawn(DestroyMode.WillReplace);
                     Find.WorldPawns.PassToWorld(abducted, PawnDiscardDecideMode.KeepForever);
@@ -412,7 +412,7 @@ namespace AIColonyRival
                         rival.Faction.TryAffectGoodwillWith(Faction.OfPlayer, 15);
                         // Release only succeeds if the pawn is found among living world pawns by
                         // ID; otherwise the prisoner entry is removed without anything spawning.
-                        ReleaseCapturedSpy(pawnId);
+                        ReleasePrisoner(pawnId);
                         Find.LetterStack.ReceiveLetter("Prisoner Released",
                             pawnName + " has been released by \"" + rival.ColonyName + "\" following payment of the ransom.",
                             LetterDefOf.PositiveEvent, new GlobalTargetInfo(rival.Tile));
@@ -434,8 +434,8 @@ namespace AIColonyRival
                     if (data.leaderAlive && data.personality == LeaderPersonality.Aggressive)
                     {
                         rival.Faction.TryAffectGoodwillWith(Faction.OfPlayer, -5);
-                        string l = string.IsNullOrEmpty(data.leaderName) ? "Their leader" : data.leaderName;
-                        Messages.Message(l + " refuses to negotiate and is insulted by the attempt.", MessageTypeDefOf.NegativeEvent, false);
+                        string leaderRef = string.IsNullOrEmpty(data.leaderName) ? "Their leader" : data.leaderName;
+                        Messages.Message(leaderRef + " refuses to negotiate and is insulted by the attempt.", MessageTypeDefOf.NegativeEvent, false);
                     }
                     else
                     {
@@ -488,7 +488,7 @@ namespace AIColonyRival
         /// Looks only among living world pawns; a pawn that is already spawned on a map is not
         /// found, and the call does nothing.
         /// </summary>
-        public static void ReleaseCapturedSpy(int pawnId)
+        public static void ReleasePrisoner(int pawnId)
         {
             Pawn pawn = Find.WorldPawns.AllPawnsAlive.FirstOrDefault(p => p.thingIDNumber == pawnId);
             if (pawn == null) return;
@@ -847,15 +847,15 @@ namespace AIColonyRival
             else
             {
                 rival.Faction.TryAffectGoodwillWith(Faction.OfPlayer, -5);
-                bool oppressed = false;
+                bool raidCancelled = false;
                 // Outside the Aggressive case, a pending raid has a 50% chance of being cancelled
                 // by clearing the ScheduledRaid before ExecuteScheduledRaid can use it.
                 if (data.scheduledRaid != null && Rand.Chance(0.5f))
                 {
                     data.scheduledRaid = null;
-                    oppressed = true;
+                    raidCancelled = true;
                 }
-                string consequence = oppressed ? "\n\nTheir forces appear to have stood down." : "";
+                string consequence = raidCancelled ? "\n\nTheir forces appear to have stood down." : "";
                 Find.LetterStack.ReceiveLetter(
                     "Warning Delivered",
                     $"Your warning has been delivered to \"{rival.ColonyName}\". {leaderRef} received it in silence — they know you mean business.{consequence}\n\nRelations deteriorated slightly.",

@@ -104,13 +104,13 @@ namespace AIColonyRival
             data.militaryStrength *= 0.75f;
             data.growthMultiplier *= 0.8f;
 
-            string leaderName = !string.IsNullOrEmpty(data.leaderName)
+            string deathNote = !string.IsNullOrEmpty(data.leaderName)
                 ? $" following the death of {data.leaderName}"
                 : "";
 
             Find.LetterStack.ReceiveLetter(
                 "Succession Crisis",
-                $"\"{rival.ColonyName}\" is in turmoil{leaderName}. Without a clear successor, factions within the colony are vying for control. Their military readiness has dropped significantly.",
+                $"\"{rival.ColonyName}\" is in turmoil{deathNote}. Without a clear successor, factions within the colony are vying for control. Their military readiness has dropped significantly.",
                 LetterDefOf.ThreatSmall,
                 new GlobalTargetInfo(rival.Tile)
             );
@@ -127,12 +127,12 @@ namespace AIColonyRival
             data.militaryStrength *= 0.6f;
             data.wealth *= 0.75f;
 
-            var wcomp = Find.World.GetComponent<WorldComp_RivalManager>();
-            if (wcomp != null)
+            var manager = Find.World.GetComponent<WorldComp_RivalManager>();
+            if (manager != null)
             {
                 // Only the first still-active outpost of this colony is lost; the flag is set
                 // before Destroy so filters on destroyed skip it.
-                var outpost = wcomp.Outposts.FirstOrDefault(o => !o.destroyed && o.parentColony == rival);
+                var outpost = manager.Outposts.FirstOrDefault(o => !o.destroyed && o.parentColony == rival);
                 if (outpost != null)
                 {
                     outpost.destroyed = true;
@@ -213,12 +213,12 @@ namespace AIColonyRival
             // current gear is kept.
             if (data.techTier >= RivalTechTier.Industrial && defector.equipment != null)
             {
-                var ar = DefDatabase<ThingDef>.GetNamedSilentFail("Gun_AssaultRifle");
-                if (ar != null && (defector.equipment.Primary == null || defector.equipment.Primary.def.techLevel < TechLevel.Industrial))
+                var assaultRifle = DefDatabase<ThingDef>.GetNamedSilentFail("Gun_AssaultRifle");
+                if (assaultRifle != null && (defector.equipment.Primary == null || defector.equipment.Primary.def.techLevel < TechLevel.Industrial))
                 {
                     if (defector.equipment.Primary != null)
                         defector.equipment.Remove(defector.equipment.Primary);
-                    defector.equipment.AddEquipment((ThingWithComps)ThingMaker.MakeThing(ar, GenStuff.DefaultStuffFor(ar)));
+                    defector.equipment.AddEquipment((ThingWithComps)ThingMaker.MakeThing(assaultRifle, GenStuff.DefaultStuffFor(assaultRifle)));
                 }
             }
 
@@ -243,16 +243,16 @@ namespace AIColonyRival
             data.AddMemory("DefectorLeft", 1);
             data.pendingDefectorId = defector.thingIDNumber;
 
-            string grievance = !string.IsNullOrEmpty(data.leaderName)
-                    ? data.leaderName
-                    : "the colony's leadership";
+            string leaderRef = !string.IsNullOrEmpty(data.leaderName)
+                ? data.leaderName
+                : "the colony's leadership";
 
-                Find.LetterStack.ReceiveLetter(
-                    "Defector Arrives",
-                    $"{defector.LabelShort} has defected from \"{rival.ColonyName}\" and joined your settlement. They claim to have fled after disagreeing with {grievance}'s methods.\n\nThey bring skills and potentially useful knowledge of your rival.",
-                    LetterDefOf.PositiveEvent,
-                    new GlobalTargetInfo(defector)
-                );
+            Find.LetterStack.ReceiveLetter(
+                "Defector Arrives",
+                $"{defector.LabelShort} has defected from \"{rival.ColonyName}\" and joined your settlement. They claim to have fled after disagreeing with {leaderRef}'s methods.\n\nThey bring skills and potentially useful knowledge of your rival.",
+                LetterDefOf.PositiveEvent,
+                new GlobalTargetInfo(defector)
+            );
         }
     }
 }

@@ -55,12 +55,12 @@ namespace AIColonyRival
             // Example: growth multiplier 1.0, difficulty 0.65 and speed 1.0 give effGrowth 0.65.
             float effGrowth = data.growthMultiplier * diff * RivalModSettings.simulationSpeed;
 
-            float ideologyMilMult = 1f;
-            float ideologyTechMult = 1f;
-            float ideologyPolitMult = 1f;
-            float ideologyRecruitMult = 1f;
-            float ideologyWealthMult = 1f;
-            float ideologySetbackMult = 1f;
+            float personalityMilMult = 1f;
+            float personalityTechMult = 1f;
+            float personalityPolitMult = 1f;
+            float personalityRecruitMult = 1f;
+            float personalityWealthMult = 1f;
+            float personalitySetbackMult = 1f;
 
             // Personality modifiers apply only while a leader is alive; Balanced, or any
             // personality without a case, keeps every factor at 1.
@@ -69,20 +69,20 @@ namespace AIColonyRival
                 switch (data.personality)
                 {
                     case LeaderPersonality.Aggressive:
-                        ideologyMilMult = 1.4f;
-                        ideologyTechMult = 0.85f;
+                        personalityMilMult = 1.4f;
+                        personalityTechMult = 0.85f;
                         break;
                     case LeaderPersonality.Diplomatic:
-                        ideologyPolitMult = 1.3f;
-                        ideologyRecruitMult = 1.2f;
+                        personalityPolitMult = 1.3f;
+                        personalityRecruitMult = 1.2f;
                         break;
                     case LeaderPersonality.Paranoid:
-                        ideologyWealthMult = 0.9f;
-                        ideologySetbackMult = 0.7f;
+                        personalityWealthMult = 0.9f;
+                        personalitySetbackMult = 0.7f;
                         break;
                     case LeaderPersonality.Visionary:
-                        ideologyTechMult = 1.5f;
-                        ideologyMilMult = 0.8f;
+                        personalityTechMult = 1.5f;
+                        personalityMilMult = 0.8f;
                         break;
                 }
             }
@@ -99,7 +99,7 @@ namespace AIColonyRival
             data.food += BaseFoodGrowth * popFactor * techTierMult * outpostBonus;
             data.materials += BaseMaterialGrowth * popFactor * techTierMult * outpostBonus;
             data.medicine += BaseMedicineGrowth * popFactor * techTierMult * outpostBonus;
-            data.silver += BaseSilverGrowth * popFactor * techTierMult * outpostBonus * ideologyPolitMult;
+            data.silver += BaseSilverGrowth * popFactor * techTierMult * outpostBonus * personalityPolitMult;
             if (data.techTier >= RivalTechTier.Industrial)
             {
                 data.components += BaseComponentGrowth * popFactor * outpostBonus;
@@ -121,17 +121,17 @@ namespace AIColonyRival
                 }
             }
 
-            data.wealth += BaseWealthGrowth * popFactor * techTierMult * outpostBonus * ideologyWealthMult;
+            data.wealth += BaseWealthGrowth * popFactor * techTierMult * outpostBonus * personalityWealthMult;
 
             // Tech progress uses effGrowth rather than outpostBonus, so outposts do not speed
             // research.
-            data.techProgress += BaseTechGrowth * popFactor * effGrowth * ideologyTechMult;
+            data.techProgress += BaseTechGrowth * popFactor * effGrowth * personalityTechMult;
             CheckTechAdvancement(data);
 
             // Military grows only while materials exceed 50, costing 0.1 materials per tick.
             if (data.materials > 50)
             {
-                data.militaryStrength += BaseMilitaryGrowth * techTierMult * effGrowth * ideologyMilMult;
+                data.militaryStrength += BaseMilitaryGrowth * techTierMult * effGrowth * personalityMilMult;
                 data.materials -= 0.1f;
             }
 
@@ -148,7 +148,7 @@ namespace AIColonyRival
             // 0.00016 per tick.
             if (data.population < MaxPopulation && data.food > data.population * 20)
             {
-                if (Rand.Chance(RecruitChancePerTick * effGrowth * techTierMult * 0.5f * ideologyRecruitMult))
+                if (Rand.Chance(RecruitChancePerTick * effGrowth * techTierMult * 0.5f * personalityRecruitMult))
                 {
                     data.population++;
                     data.wealth += 200f;
@@ -159,7 +159,7 @@ namespace AIColonyRival
             // each tick rolls again until one does.
             if (Find.TickManager.TicksGame - data.lastSetbackTick > SetbackCooldownTicks)
             {
-                if (Rand.Chance(SetbackChancePerTick * ideologySetbackMult))
+                if (Rand.Chance(SetbackChancePerTick * personalitySetbackMult))
                 {
                     ApplyRandomSetback(data);
                     data.lastSetbackTick = Find.TickManager.TicksGame;

@@ -26,7 +26,7 @@ namespace AIColonyRival
         /// Tick at which dead rivals are next pruned. It starts at 0, so the first tick prunes and
         /// then moves it 300000 ticks ahead.
         /// </summary>
-        private int nextSpawnCheckTick;
+        private int nextCleanupTick;
         /// <summary>
         /// Follows the same pattern for the contested-site scan. Both timers are saved, so their
         /// cadence survives a reload.
@@ -71,11 +71,11 @@ namespace AIColonyRival
             }
 
             // Periodically clean up destroyed rivals
-            if (ticks >= nextSpawnCheckTick)
+            if (ticks >= nextCleanupTick)
             {
                 // The next deadline is set from the current tick, not the old deadline, so a late
                 // check shifts later runs instead of catching up.
-                nextSpawnCheckTick = ticks + 300000;
+                nextCleanupTick = ticks + 300000;
                 CleanupDestroyedRivals();
             }
 
@@ -240,7 +240,7 @@ namespace AIColonyRival
             rivalColonies.Add(settlement);
 
             // A null or an empty leader name both leave the note out.
-            string leaderNote = settlement.Data.leaderName != null && settlement.Data.leaderName != ""
+            string leaderNote = !string.IsNullOrEmpty(settlement.Data.leaderName)
                 ? $" They are led by {settlement.Data.leaderName}."
                 : "";
             
@@ -328,11 +328,11 @@ namespace AIColonyRival
             {
                 // Read before the list is cleared, because the lookup uses the first held id.
                 string name = GetPrisonerDisplayName(data);
-                List<int> capturedIds = data.heldPrisoners.ToList();
+                List<int> prisonerIds = data.heldPrisoners.ToList();
                 data.heldPrisoners.Clear();
                 data.pendingNegotiation = false;
                 rivalFaction.TryAffectGoodwillWith(Faction.OfPlayer, 15, true, true, null, null);
-                foreach (int capturedSpyId in capturedIds) RivalInteractionManager.ReleaseCapturedSpy(capturedSpyId);
+                foreach (int prisonerId in prisonerIds) RivalInteractionManager.ReleasePrisoner(prisonerId);
                 Find.LetterStack.ReceiveLetter(
                     "Prisoner Released",
                     $"{name} has been released following payment of the ransom.",
@@ -376,8 +376,8 @@ namespace AIColonyRival
                 new GlobalTargetInfo(rival.Tile)
             );
             letter.radioMode = true;
-            int capturedSpyId = data.heldPrisoners.Count > 0 ? data.heldPrisoners[0] : -1;
-            RivalInteractionManager.BuildRansomChoices(letter, rival, capturedSpyId, name);
+            int prisonerId = data.heldPrisoners.Count > 0 ? data.heldPrisoners[0] : -1;
+            RivalInteractionManager.BuildRansomChoices(letter, rival, prisonerId, name);
             Find.LetterStack.ReceiveLetter(letter);
         }
 
@@ -435,7 +435,7 @@ namespace AIColonyRival
         {
             base.ExposeData();
             Scribe_Values.Look(ref initialized, "initialized", false);
-            Scribe_Values.Look(ref nextSpawnCheckTick, "nextSpawnCheckTick", 0);
+            Scribe_Values.Look(ref nextCleanupTick, "nextSpawnCheckTick", 0);
             Scribe_Values.Look(ref nextTerritoryCheckTick, "nextTerritoryCheckTick", 0);
             Scribe_Collections.Look(ref rivalColonies, "rivalColonies", LookMode.Reference);
             Scribe_Collections.Look(ref outposts, "outposts", LookMode.Reference);
