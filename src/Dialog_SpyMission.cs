@@ -138,10 +138,10 @@ namespace AIColonyRival
 
         private bool CanUseMission(SpyMissionType mtype)
         {
-            // StealTech needs the rival's tech tier to be above the enum's zero value. Every other
-            // mission is always allowed.
+            // StealTech needs a rival past the neolithic tier. Every other mission is always
+            // allowed.
             if (mtype == SpyMissionType.StealTech)
-                return (int)rival.Data.techTier > 0;
+                return rival.Data.techTier > RivalTechTier.Neolithic;
             return true;
         }
 

@@ -1,3 +1,8 @@
+/*
+ * The map generator step for a rival colony's map: clears the centre, builds a settlement sized
+ * and walled from the rival's data, adds perimeter walls and turrets at higher defense levels and
+ * tech tiers, and spawns defenders under a defend-base lord.
+ */
 using RimWorld;
 using RimWorld.BaseGen;
 using System;
@@ -113,7 +118,7 @@ namespace AIColonyRival
             }
 
             // Add turrets at higher defense levels
-            if ((int)data.techTier >= (int)RivalTechTier.Industrial && data.defenseLevel >= 5f)
+            if (data.techTier >= RivalTechTier.Industrial && data.defenseLevel >= 5f)
             {
                 // One turret per full point above 4, capped at 6. Defense 5 gives 1, 7.5 gives 3,
                 // and 10 or more gives 6. Each turret whose position search fails is skipped, so
@@ -203,12 +208,10 @@ namespace AIColonyRival
 
         private int GetBaseSize(RivalColonyData data)
         {
-            int pop = data.population;
-            float wealth = data.wealth;
             // Grows with the log of wealth plus one cell per colonist. Population 10 and wealth
             // 10000 gives 20 + (int)(9.21 × 3) + 10 = 20 + 27 + 10 = 57. The result is clamped to
             // 20–60 cells per side.
-            int size = 20 + (int)(Math.Log(wealth + 1f) * 3) + pop;
+            int size = 20 + (int)(Math.Log(data.wealth + 1f) * 3) + data.population;
             return Math.Min(Math.Max(size, 20), 60);
         }
 

@@ -292,12 +292,10 @@ namespace AIColonyRival
                 // The name is resolved when the gizmo is built, by matching the first held
                 // prisoner ID against pawns on a player home map, then among the world pawns that
                 // hold captives. With no match, it reads "your colonist".
-                string prisonerName = data.heldPrisoners.Count > 0
-                    ? Find.AnyPlayerHomeMap?.mapPawns.AllPawns
+                string prisonerName = Find.AnyPlayerHomeMap?.mapPawns.AllPawns
                         .FirstOrDefault(p => p.thingIDNumber == data.heldPrisoners[0])?.LabelShort
-                      ?? Find.WorldPawns.AllPawnsAlive.FirstOrDefault(p => p.thingIDNumber == data.heldPrisoners[0])?.LabelShort
-                      ?? "your colonist"
-                    : "your colonist";
+                    ?? Find.WorldPawns.AllPawnsAlive.FirstOrDefault(p => p.thingIDNumber == data.heldPrisoners[0])?.LabelShort
+                    ?? "your colonist";
 
                 var ransomButton = new Command_Action
                 {

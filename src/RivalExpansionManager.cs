@@ -36,8 +36,8 @@ namespace AIColonyRival
             if (data.lastExpansionTick > 0 && now - data.lastExpansionTick < ExpansionCooldown) return;
             if (data.population < 10) return;
             if (data.wealth < 8000f) return;
-            // Rejects the tier whose numeric value is 0.
-            if ((int)data.techTier < 1) return;
+            // A neolithic rival does not expand.
+            if (data.techTier < RivalTechTier.Medieval) return;
 
             // Only live outposts of this rival count, so a destroyed outpost frees its slot.
             int currentOutposts = manager.Outposts.Count(o => o != null && !o.destroyed && o.parentColony == rival);

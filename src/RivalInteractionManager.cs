@@ -872,9 +872,7 @@ namespace AIColonyRival
         public static void PlayerBribeLeader(RivalColony rival)
         {
             RivalColonyData data = rival.Data;
-            var bribeParams = GetBribeParams(data.personality);
-            int cost = bribeParams.cost;
-            float successChance = bribeParams.chance;
+            var (cost, successChance) = GetBribeParams(data.personality);
 
             Map map = Find.AnyPlayerHomeMap;
             if (map == null) return;

@@ -51,9 +51,8 @@ namespace AIColonyRival
         {
             if (data.destroyed) return;
 
-            float diff = RivalModSettings.difficultyMultiplier;
             // Example: growth multiplier 1.0, difficulty 0.65 and speed 1.0 give effGrowth 0.65.
-            float effGrowth = data.growthMultiplier * diff * RivalModSettings.simulationSpeed;
+            float effGrowth = data.growthMultiplier * RivalModSettings.difficultyMultiplier * RivalModSettings.simulationSpeed;
 
             float personalityMilMult = 1f;
             float personalityTechMult = 1f;
@@ -137,10 +136,10 @@ namespace AIColonyRival
 
             // Defence grows while materials exceed 100 and the level is below 10; the last step
             // can push it slightly past 10.
-            if (data.materials > MedievalThreshold && data.defenseLevel < 10)
+            if (data.materials > 100 && data.defenseLevel < 10)
             {
                 data.defenseLevel += 0.005f * techTierMult * effGrowth;
-                data.materials -= BaseMedicineGrowth;
+                data.materials -= 0.05f;
             }
 
             // Recruiting needs a food reserve above 20 per colonist, e.g. more than 180 food for
