@@ -292,7 +292,7 @@ namespace AIColonyRival
                     // Uses strength after the 30% loss above: 700 * 0.2 = 140 is clamped up to
                     // 150, and anything from 4000 up is capped at 800.
                     int ransomAmount = Mathf.Clamp((int)(data.militaryStrength * 0.2f), 150, 800);
-                    // Stores the pawn's ID, not the pawn; ransom payment and spy release later
+                    // Stores the pawn's ID, not the pawn; ransom payment and prisoner release later
                     // look the pawn up by this number.
                     data.heldPrisoners.Add(abducted.thingIDNumber);
                     // The hostage leaves the map for the world pawns, where ReleasePrisoner
