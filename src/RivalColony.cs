@@ -289,13 +289,9 @@ namespace AIColonyRival
             // --- Pay Ransom (prisoners held) ---
             if (data.heldPrisoners.Count > 0 && data.ransomDemand > 0)
             {
-                // The name is resolved when the gizmo is built, by matching the first held
-                // prisoner ID against pawns on a player home map, then among the world pawns that
-                // hold captives. With no match, it reads "your colonist".
-                string prisonerName = Find.AnyPlayerHomeMap?.mapPawns.AllPawns
-                        .FirstOrDefault(p => p.thingIDNumber == data.heldPrisoners[0])?.LabelShort
-                    ?? Find.WorldPawns.AllPawnsAlive.FirstOrDefault(p => p.thingIDNumber == data.heldPrisoners[0])?.LabelShort
-                    ?? "your colonist";
+                // The first held prisoner's name is resolved when the gizmo is built. With no match,
+                // it reads "your colonist".
+                string prisonerName = data.FirstHeldPrisoner()?.LabelShort ?? "your colonist";
 
                 var ransomButton = new Command_Action
                 {

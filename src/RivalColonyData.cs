@@ -1,12 +1,13 @@
 /*
  * Holds one rival settlement's state as public fields with starting defaults, derives its age,
- * combat power and tech labels from those fields, and records time-stamped memories that can be
- * searched by key. ExposeData saves and loads every field through RimWorld's Scribe system, then
- * replaces any collection that came back null with an empty one. A startup-initialised static
- * class supplies the settlement's world-map icon, loading it from game content or drawing a simple
- * fallback.
+ * combat power and tech labels from those fields, records time-stamped memories that can be
+ * searched by key, and finds its first held prisoner among the pawns. ExposeData saves and loads
+ * every field through RimWorld's Scribe system, then replaces any collection that came back null
+ * with an empty one. A startup-initialised static class supplies the settlement's world-map icon,
+ * loading it from game content or drawing a simple fallback.
  */
 using System.Collections.Generic;
+using System.Linq;
 using Verse;
 
 namespace AIColonyRival
@@ -174,6 +175,18 @@ namespace AIColonyRival
                 }
             }
             return found;
+        }
+
+        /// <summary>
+        /// The first held prisoner, looked up on the home map and then among the living world
+        /// pawns, where captives are kept; null when none is held or the id matches no pawn.
+        /// </summary>
+        public Pawn FirstHeldPrisoner()
+        {
+            if (heldPrisoners.Count == 0) return null;
+            int id = heldPrisoners[0];
+            return Find.AnyPlayerHomeMap?.mapPawns.AllPawns.FirstOrDefault(p => p.thingIDNumber == id)
+                ?? Find.WorldPawns.AllPawnsAlive.FirstOrDefault(p => p.thingIDNumber == id);
         }
 
         /// <summary>

@@ -667,14 +667,9 @@ namespace AIColonyRival
 
         private static string GetPrisonerDisplayName(RivalColonyData data)
         {
-            // Falls back to "your agent" when no prisoner is held or the first held ID is neither
-            // a pawn on the home map nor a living world pawn, where captives are kept.
-            if (data.heldPrisoners.Count == 0) return "your agent";
-            int id = data.heldPrisoners[0];
-            Map map = Find.AnyPlayerHomeMap;
-            Pawn p = map?.mapPawns.AllPawns.FirstOrDefault(x => x.thingIDNumber == id)
-                ?? Find.WorldPawns.AllPawnsAlive.FirstOrDefault(x => x.thingIDNumber == id);
-            return p?.LabelShort ?? "your agent";
+            // Falls back to "your agent" when no prisoner is held or the first held ID matches no
+            // pawn.
+            return data.FirstHeldPrisoner()?.LabelShort ?? "your agent";
         }
 
         /// <summary>

@@ -388,11 +388,7 @@ namespace AIColonyRival
         private string GetPrisonerDisplayName(RivalColonyData data)
         {
             if (data.heldPrisoners.Count == 0) return "your agent";
-            int id = data.heldPrisoners[0];
-            // Resolve dynamically — pawn could be on the home map or among world pawns
-            Pawn pawn = Find.AnyPlayerHomeMap?.mapPawns.AllPawns.FirstOrDefault(x => x.thingIDNumber == id);
-            if (pawn == null) pawn = Find.WorldPawns.AllPawnsAlive.FirstOrDefault(x => x.thingIDNumber == id);
-            return pawn?.LabelShort ?? "your colonist";
+            return data.FirstHeldPrisoner()?.LabelShort ?? "your colonist";
         }
 
         private void CheckAndSendMilestoneLetters(RivalColony rival)
